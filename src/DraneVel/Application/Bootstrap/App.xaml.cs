@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace SyncAnyFolder
+{
+    public partial class App : System.Windows.Application
+    {
+        public App()
+        {
+        }
+    }
+}
