@@ -34,7 +34,7 @@ public partial class ProgressWindow : Window
     }
 
     /// <summary>Thread-safe: raport z tła. Procent: 0–100 zdeterminowane; &lt;0 = "w toku" (pasek indeterminate).</summary>
-    public void Report(string message, double percent)
+    public void Report(string message, double percent = -1)
     {
         Dispatcher.BeginInvoke(new Action(() =>
         {

@@ -18,7 +18,8 @@ public static class StyledMessageBox
     public static MessageBoxResult Show(string text, string title) => Show(text, title, MessageBoxButton.OK, MessageBoxImage.None);
     public static MessageBoxResult Show(string text, string title, MessageBoxButton buttons) => Show(text, title, buttons, MessageBoxImage.None);
 
-    public static MessageBoxResult Show(string text, string title, MessageBoxButton buttons, MessageBoxImage image)
+    public static MessageBoxResult Show(string text, string title, MessageBoxButton buttons = MessageBoxButton.OK,
+        MessageBoxImage icon = MessageBoxImage.None)
     {
         var result = buttons == MessageBoxButton.YesNo ? MessageBoxResult.No : MessageBoxResult.OK;
 
@@ -35,7 +36,7 @@ public static class StyledMessageBox
         { win.Owner = owner; win.WindowStartupLocation = WindowStartupLocation.CenterOwner; }
 
         // Ikona: zaokrąglony kwadrat ze znakiem zależnie od typu
-        var (glyph, circleBg) = image switch
+        var (glyph, circleBg) = icon switch
         {
             MessageBoxImage.Error or MessageBoxImage.Stop or MessageBoxImage.Hand => ("✕", "#FCE8EA"),
             MessageBoxImage.Warning or MessageBoxImage.Exclamation => ("!", "#FFF4E0"),
@@ -43,13 +44,13 @@ public static class StyledMessageBox
             MessageBoxImage.Information or MessageBoxImage.Asterisk => ("i", "#E6F0FB"),
             _ => ("i", "#ECEAFB")
         };
-        var fg = image switch
+        var fg = icon switch
         {
             MessageBoxImage.Error or MessageBoxImage.Stop or MessageBoxImage.Hand => "#E31E36",
             MessageBoxImage.Warning or MessageBoxImage.Exclamation => "#D98E00",
             _ => "#6C63D2"
         };
-        var icon = new Border
+        var iconBox = new Border
         {
             Width = 40, Height = 40, CornerRadius = new CornerRadius(12),
             Background = (Brush)new BrushConverter().ConvertFromString(circleBg)!,
@@ -109,8 +110,8 @@ public static class StyledMessageBox
         var top = new DockPanel();
         DockPanel.SetDock(buttonPanel, Dock.Bottom);
         var body = new DockPanel();
-        DockPanel.SetDock(icon, Dock.Left);
-        body.Children.Add(icon);
+        DockPanel.SetDock(iconBox, Dock.Left);
+        body.Children.Add(iconBox);
         body.Children.Add(textStack);
         top.Children.Add(buttonPanel);
         top.Children.Add(body);
