@@ -10,7 +10,7 @@ public class PreScannerTests
     private static readonly HashSet<string> NodeModules = new(StringComparer.OrdinalIgnoreCase) { "node_modules" };
 
     private static PreScanResult Scan(string source, CancellationToken ct = default) =>
-        PreScanner.Scan(source, Path.Combine(source + "-cloud"), NodeModules, new Progress<string>(), ct);
+        PreScanner.Scan(source, source + "-cloud", NodeModules, new Progress<string>(), ct);
 
     [Fact]
     public void BlacklistRefusesMissingAndInCloudFoldersOnly()
