@@ -101,4 +101,25 @@ public class MigrationServiceTests
         Assert.Equal(["a.txt"], Directory.GetFiles(source).Select(Path.GetFileName));
         Assert.Equal(["b.txt"], Directory.GetFiles(target).Select(Path.GetFileName));
     }
+
+    [Fact]
+    public void MigrateThatFailsMovingAnExcludedFolderReturnsTheOnesAlreadyMoved()
+    {
+        var dir = TestEnvironment.NewDir();
+        string source = Path.Combine(dir, "Project"), target = Path.Combine(dir, "Cloud", "Project");
+        TestEnvironment.Write(Path.Combine(source, "node_modules", "lib.js"), "lib");
+        TestEnvironment.Write(Path.Combine(source, ".venv", "python"), "py");
+        var excluded = new HashSet<string> { "node_modules", ".venv" };
+        var scan = PreScanner.Scan(source, target, excluded, new Progress<string>(), default);
+        // The second folder the walk meets can't move: its place in the local store is taken.
+        var order = Directory.GetDirectories(source).Select(Path.GetFileName).ToList();
+        Directory.CreateDirectory(Path.Combine(source + ".sqf-local", order[1]!));
+
+        Assert.Throws<IOException>(() =>
+            MigrationService.Migrate(source, target, false, scan, new Progress<MigrationProgress>(), default, excluded));
+
+        Assert.True(File.Exists(Path.Combine(source, "node_modules", "lib.js")));
+        Assert.True(File.Exists(Path.Combine(source, ".venv", "python")));
+        Assert.False(Directory.Exists(target));
+    }
 }

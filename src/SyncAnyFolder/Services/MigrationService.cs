@@ -55,6 +55,10 @@ public static class MigrationService
                 {
                     string localStore = sourcePath + ".sqf-local";
                     progress.Report(new MigrationProgress(L.T("pExcluded", excluded.Count), 3));
+                    // Recorded before the first move, so a rollback returns whatever has already moved.
+                    journal.ExcludedPaths = excluded;
+                    journal.LocalStorePath = localStore;
+                    ConfigStore.WriteJournal(journal);
                     foreach (var rel in excluded)
                     {
                         ct.ThrowIfCancellationRequested();
@@ -63,8 +67,6 @@ public static class MigrationService
                         Directory.CreateDirectory(Path.GetDirectoryName(to)!);
                         Directory.Move(from, to); // same volume → instant
                     }
-                    journal.ExcludedPaths = excluded;
-                    journal.LocalStorePath = localStore;
                     journal.State = MigrationState.ExcludedMoved;
                     ConfigStore.WriteJournal(journal);
                 }
