@@ -27,7 +27,7 @@ public static class MirrorService
             foreach (var option in new[] { "/MIR", "/XJ", "/R:1", "/W:1", "/NP", "/NFL", "/NDL", "/NJH", "/NJS" })
                 psi.ArgumentList.Add(option);
             using var p = Process.Start(psi)!;
-            p.WaitForExit(1800000);
+            if (!p.WaitForExit(1800000)) { p.Kill(entireProcessTree: true); continue; } // over 30 min: stopped, not synced
             if (p.ExitCode < 8) { m.LastSync = DateTime.Now; done++; } // 0-7 = success in robocopy
         }
         return done;
