@@ -21,7 +21,14 @@ public static class StyledMessageBox
     public static MessageBoxResult Show(string text, string title, MessageBoxButton buttons = MessageBoxButton.OK,
         MessageBoxImage icon = MessageBoxImage.None)
     {
-        var result = buttons == MessageBoxButton.YesNo ? MessageBoxResult.No : MessageBoxResult.OK;
+        // Zamknięcie bez wyboru (Esc) = odpowiedź przecząca: Anuluj, jeśli jest, inaczej Nie / OK.
+        var result = buttons switch
+        {
+            MessageBoxButton.OKCancel or MessageBoxButton.YesNoCancel => MessageBoxResult.Cancel,
+            MessageBoxButton.YesNo => MessageBoxResult.No,
+            _ => MessageBoxResult.OK
+        };
+        var yesNo = buttons is MessageBoxButton.YesNo or MessageBoxButton.YesNoCancel;
 
         var win = new Window
         {
@@ -92,7 +99,9 @@ public static class StyledMessageBox
             buttonPanel.Children.Add(btn);
         }
 
-        if (buttons == MessageBoxButton.YesNo)
+        if (buttons is MessageBoxButton.OKCancel or MessageBoxButton.YesNoCancel)
+            AddBtn(L.T("btnCancel"), MessageBoxResult.Cancel, false);
+        if (yesNo)
         {
             AddBtn(L.T("btnNo"), MessageBoxResult.No, false);
             AddBtn(L.T("btnYes"), MessageBoxResult.Yes, true);
@@ -128,7 +137,7 @@ public static class StyledMessageBox
         win.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Escape) win.Close();
-            if (e.Key == Key.Return) { result = buttons == MessageBoxButton.YesNo ? MessageBoxResult.Yes : MessageBoxResult.OK; win.Close(); }
+            if (e.Key == Key.Return) { result = yesNo ? MessageBoxResult.Yes : MessageBoxResult.OK; win.Close(); }
         };
         card.MouseLeftButtonDown += (_, e) => { try { win.DragMove(); } catch { } };
 
