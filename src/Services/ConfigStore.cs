@@ -20,7 +20,11 @@ public static class ConfigStore
             if (File.Exists(ConfigPath))
                 return JsonSerializer.Deserialize<List<ManagedFolder>>(File.ReadAllText(ConfigPath)) ?? new();
         }
-        catch { /* uszkodzony plik → zacznij od czysta */ }
+        catch
+        {
+            // uszkodzony plik → zacznij od czysta, ale odłóż go obok, żeby następny zapis go nie nadpisał
+            try { File.Move(ConfigPath, ConfigPath + ".bad-" + DateTime.Now.ToString("yyyyMMddHHmmss")); } catch { }
+        }
         return new();
     }
 

@@ -33,9 +33,13 @@ public class ConfigStoreTests
     }
 
     [Fact]
-    public void CorruptConfigLoadsAsEmptyList()
+    public void CorruptConfigLoadsAsEmptyListAndIsKeptAsideFromTheNextSave()
     {
         TestEnvironment.Write(ConfigPath, "[{ \"OriginalPath\": ");
         Assert.Empty(ConfigStore.Load());
+
+        ConfigStore.Save([]);
+        Assert.Contains(Directory.GetFiles(Path.GetDirectoryName(ConfigPath)!, "config.json.bad-*"),
+            f => File.ReadAllText(f) == "[{ \"OriginalPath\": ");
     }
 }
