@@ -621,8 +621,8 @@ public partial class MainWindow : Window
         var boxes = new List<(CheckBox box, OneDriveAccount acc)>();
         foreach (var acc in _accounts)
         {
-            var isPrimary = folder.OneDrivePath.StartsWith(acc.UserFolder, StringComparison.OrdinalIgnoreCase);
-            var hasMirror = folder.Mirrors.Any(m => m.Path.StartsWith(acc.UserFolder, StringComparison.OrdinalIgnoreCase));
+            var isPrimary = PreScanner.IsSameOrInside(folder.OneDrivePath, acc.UserFolder);
+            var hasMirror = folder.Mirrors.Any(m => PreScanner.IsSameOrInside(m.Path, acc.UserFolder));
             var cb = new CheckBox
             {
                 Content = acc + (isPrimary ? L.T("primarySuffix") : ""),
@@ -639,10 +639,10 @@ public partial class MainWindow : Window
         var changed = false;
         foreach (var (box, acc) in boxes)
         {
-            if (folder.OneDrivePath.StartsWith(acc.UserFolder, StringComparison.OrdinalIgnoreCase))
+            if (PreScanner.IsSameOrInside(folder.OneDrivePath, acc.UserFolder))
                 continue; // chmura główna nietykalna
             var existing = folder.Mirrors.FirstOrDefault(m =>
-                m.Path.StartsWith(acc.UserFolder, StringComparison.OrdinalIgnoreCase));
+                PreScanner.IsSameOrInside(m.Path, acc.UserFolder));
             if (box.IsChecked == true && existing == null)
             {
                 folder.Mirrors.Add(new MirrorTarget
