@@ -311,12 +311,27 @@ public static class MigrationService
         }
 
         // 1) Download everything that is a cloud placeholder (cloud-only).
-        progress.Report(new MigrationProgress(L.T("pHydrate"), 5));
-        HydrateAll(oneDrive, progress, ct);
-        progress.Report(new MigrationProgress(L.T("pCheck"), 60));
-        string? leftover = FindPlaceholders(oneDrive).FirstOrDefault();
-        if (leftover is not null)
-            throw new IOException(L.T("exHydrateLeft", leftover));
+        try
+        {
+            progress.Report(new MigrationProgress(L.T("pHydrate"), 5));
+            HydrateAll(oneDrive, progress, ct);
+            progress.Report(new MigrationProgress(L.T("pCheck"), 60));
+            string? leftover = FindPlaceholders(oneDrive).FirstOrDefault();
+            if (leftover is not null)
+                throw new IOException(L.T("exHydrateLeft", leftover));
+        }
+        catch when (f.LocalStorePath is not null)
+        {
+            // Nothing has moved yet: the excluded folders are linked back, as step 0 found them.
+            foreach (var rel in f.ExcludedPaths)
+            {
+                string inOneDrive = Path.Combine(oneDrive, rel);
+                string inStore = Path.Combine(f.LocalStorePath, rel);
+                if (Directory.Exists(inStore) && !Directory.Exists(inOneDrive))
+                    JunctionPoint.Create(inOneDrive, inStore);
+            }
+            throw;
+        }
 
         // 2) Remove the junction (removing a junction leaves the target directory intact).
         progress.Report(new MigrationProgress(L.T("pDelJunction"), 70));
