@@ -76,6 +76,7 @@ public static class JunctionPoint
         if (!DeviceIoControl(handle, FSCTL_SET_REPARSE_POINT, buffer, buffer.Length, null, 0, out _, nint.Zero))
         {
             int err = Marshal.GetLastWin32Error();
+            handle.Dispose(); // opened without sharing: the delete needs it closed
             try { Directory.Delete(junctionPath); } catch { /* empty directory otherwise */ }
             throw new IOException($"Nie udało się utworzyć junction (błąd Win32 {err}).");
         }
