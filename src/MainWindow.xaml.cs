@@ -453,6 +453,7 @@ public partial class MainWindow : Window
             if (added.Mirrors.Count > 0)
             {
                 var mirwin = new ProgressWindow(L.T("tFirstMirror")) { Owner = this };
+                Exception? mirrorErr = null;
                 var mirtask = Task.Run(() =>
                 {
                     try
@@ -461,9 +462,11 @@ public partial class MainWindow : Window
                             new Progress<MigrationProgress>(p => mirwin.Report(p.Message, p.Percent)),
                             mirwin.Token);
                     }
-                    catch { }
+                    catch (Exception ex) { mirrorErr = ex; }
                 });
                 mirwin.RunUntil(mirtask);
+                if (mirrorErr is not null and not OperationCanceledException)
+                    StyledMessageBox.Show(mirrorErr.Message, L.T("tError"), icon: MessageBoxImage.Error);
                 ConfigStore.Save(_folders);
             }
             var backupNote = added.BackupPath != null ? L.T("mBackupNote", added.BackupPath) : "";
@@ -586,6 +589,7 @@ public partial class MainWindow : Window
             return;
         }
         var winm = new ProgressWindow(L.T("tMirrorsRefresh")) { Owner = this };
+        Exception? mirrorErr = null;
         var tm = Task.Run(() =>
         {
             try
@@ -593,9 +597,11 @@ public partial class MainWindow : Window
                 MirrorService.SyncAll(_folders,
                     new Progress<MigrationProgress>(p => winm.Report(p.Message, p.Percent)), winm.Token);
             }
-            catch { }
+            catch (Exception ex) { mirrorErr = ex; }
         });
         winm.RunUntil(tm);
+        if (mirrorErr is not null and not OperationCanceledException)
+            StyledMessageBox.Show(mirrorErr.Message, L.T("tError"), icon: MessageBoxImage.Error);
         ConfigStore.Save(_folders);
         RefreshList();
     }
@@ -673,13 +679,16 @@ public partial class MainWindow : Window
         if (folder.Mirrors.Count > 0)
         {
             var pw = new ProgressWindow(L.T("tMirrorsUpdate")) { Owner = this };
+            Exception? mirrorErr = null;
             var task = Task.Run(() =>
             {
                 try { MirrorService.SyncFolder(folder,
                           new Progress<MigrationProgress>(p => pw.Report(p.Message, p.Percent)), pw.Token); }
-                catch { }
+                catch (Exception ex) { mirrorErr = ex; }
             });
             pw.RunUntil(task);
+            if (mirrorErr is not null and not OperationCanceledException)
+                StyledMessageBox.Show(mirrorErr.Message, L.T("tError"), icon: MessageBoxImage.Error);
             ConfigStore.Save(_folders);
         }
         RefreshList();
