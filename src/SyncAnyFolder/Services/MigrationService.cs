@@ -129,7 +129,7 @@ public static class MigrationService
             if (pin)
             {
                 progress.Report(new MigrationProgress(L.T("pPinning"), 96));
-                PinFolder(oneDriveTargetPath);
+                pin = PinFolder(oneDriveTargetPath);
             }
 
             journal.State = MigrationState.Completed;
@@ -393,8 +393,8 @@ public static class MigrationService
 
     // ---------------- PIN ----------------
 
-    /// <summary>Applies the "Always keep on this device" (pinned) attribute recursively to all files.</summary>
-    public static void PinFolder(string path)
+    /// <summary>Applies the "Always keep on this device" (pinned) attribute recursively to all files; false if attrib failed or timed out.</summary>
+    public static bool PinFolder(string path)
     {
         var psi = new ProcessStartInfo("attrib.exe")
         { CreateNoWindow = true, UseShellExecute = false };
@@ -404,8 +404,7 @@ public static class MigrationService
         psi.ArgumentList.Add("/s");
         psi.ArgumentList.Add("/d");
         using var p = Process.Start(psi);
-        if (p is null) return;
-        p.WaitForExit(120000);
+        return p is not null && p.WaitForExit(120000) && p.ExitCode == 0;
     }
 
     public static string FormatBytes(long b) =>
