@@ -166,7 +166,7 @@ public partial class MainWindow : Window
         {
             List<string> accInfo = [];
             if (_accounts.Any(a => a.Provider == "OneDrive"))
-                accInfo.Add($"OneDrive: {(OneDriveDetector.IsProcessRunning() ? "✔" : L.T("clientOff"))}");
+                accInfo.Add($"OneDrive: {(OneDriveDetector.IsOneDriveRunning() ? "✔" : L.T("clientOff"))}");
             if (_accounts.Any(a => a.Provider == "Google Drive"))
                 accInfo.Add($"Google Drive: {(OneDriveDetector.IsGoogleDriveRunning() ? "✔" : L.T("clientOff"))}");
             if (_accounts.Any(a => a.Provider == "Dropbox"))
@@ -339,7 +339,7 @@ public partial class MainWindow : Window
             StyledMessageBox.Show(L.T("mNameConflict", target), L.T("tNameConflict"));
             return;
         }
-        if (!(account.Provider switch { "Google Drive" => OneDriveDetector.IsGoogleDriveRunning(), "Dropbox" => OneDriveDetector.IsDropboxRunning(), _ => OneDriveDetector.IsProcessRunning() })
+        if (!(account.Provider switch { "Google Drive" => OneDriveDetector.IsGoogleDriveRunning(), "Dropbox" => OneDriveDetector.IsDropboxRunning(), _ => OneDriveDetector.IsOneDriveRunning() })
             && StyledMessageBox.Show(L.T("mClientOff", account.Provider), L.T("tClientOff", account.Provider),
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
             return;

@@ -24,7 +24,7 @@ public static class OneDriveDetector
         return list;
     }
 
-    public static bool IsProcessRunning() => IsRunning("OneDrive");
+    public static bool IsOneDriveRunning() => IsRunning("OneDrive");
     public static bool IsGoogleDriveRunning() => IsRunning("GoogleDriveFS");
     public static bool IsDropboxRunning() => IsRunning("Dropbox");
 
