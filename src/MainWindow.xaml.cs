@@ -256,18 +256,18 @@ public partial class MainWindow : Window
         long bytes = 0;
         var newest = DateTime.MinValue;
         if (Directory.Exists(root))
-            At(new DirectoryInfo(root), ref count, ref bytes, ref newest);
+            AddStats(new DirectoryInfo(root), ref count, ref bytes, ref newest);
         return (count, bytes, newest);
     }
 
-    private static void At(DirectoryInfo dir, ref int count, ref long bytes, ref DateTime newest)
+    private static void AddStats(DirectoryInfo dir, ref int count, ref long bytes, ref DateTime newest)
     {
         foreach (var e in dir.EnumerateFileSystemInfos())
         {
             if (e is DirectoryInfo d)
             {
                 if ((d.Attributes & FileAttributes.ReparsePoint) == 0)
-                    At(d, ref count, ref bytes, ref newest);
+                    AddStats(d, ref count, ref bytes, ref newest);
             }
             else if (e is FileInfo f)
             {
