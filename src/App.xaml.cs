@@ -4,8 +4,5 @@ namespace SyncAnyFolder
 {
     public partial class App : System.Windows.Application
     {
-        public App()
-        {
-        }
     }
 }

@@ -331,8 +331,7 @@ public partial class MainWindow : Window
         List<OneDriveAccount> mirrorAccounts = chosen.Skip(1).ToList();
 
         // 1) Cel w chmurze nie może jeszcze istnieć; klient chmury powinien działać.
-        var userFolder = account.UserFolder;
-        var target = Path.Combine(userFolder, "Foldery komputera", Environment.MachineName,
+        var target = Path.Combine(account.UserFolder, "Foldery komputera", Environment.MachineName,
             Path.GetFileName(source));
         if (Directory.Exists(target))
         {

@@ -60,7 +60,7 @@ public static class StyledDialog
         win.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Escape) win.Close();
-            if (e.Key == Key.Return && (Keyboard.FocusedElement as Control) is not TextBox { AcceptsReturn: true })
+            if (e.Key == Key.Return && Keyboard.FocusedElement is not TextBox { AcceptsReturn: true })
             { confirmed = true; win.Close(); }
         };
         card.MouseLeftButtonDown += (_, e) =>

@@ -346,7 +346,7 @@ public static class MigrationService
         else
         {
             long total = new DirectoryInfo(oneDrive).EnumerateFiles("*", SearchOption.AllDirectories)
-                .Sum(x => (long)x.Length);
+                .Sum(x => x.Length);
             CopyTree(oneDrive, original, total, progress, ct);
             VerifyTree(oneDrive, original, ct);
             Directory.Delete(oneDrive, recursive: true);
