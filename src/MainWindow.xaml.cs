@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         _tray = new System.Windows.Forms.NotifyIcon
         {
             Icon = trayIcon,
-            Text = "Sync Any Folder - Lorrino",
+            Text = L.T("app"),
             Visible = true,
             ContextMenuStrip = menu
         };
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
     private void HideToTray()
     {
         Hide();
-        _tray?.ShowBalloonTip(1500, "Sync Any Folder - Lorrino", L.T("trayBalloon"),
+        _tray?.ShowBalloonTip(1500, L.T("app"), L.T("trayBalloon"),
             System.Windows.Forms.ToolTipIcon.Info);
     }
 

@@ -14,7 +14,7 @@ namespace SyncAnyFolder;
 /// </summary>
 public static class StyledMessageBox
 {
-    public static MessageBoxResult Show(string text) => Show(text, "Sync Any Folder - Lorrino");
+    public static MessageBoxResult Show(string text) => Show(text, L.T("app"));
     public static MessageBoxResult Show(string text, string title) => Show(text, title, MessageBoxButton.OK, MessageBoxImage.None);
     public static MessageBoxResult Show(string text, string title, MessageBoxButton buttons) => Show(text, title, buttons, MessageBoxImage.None);
 
